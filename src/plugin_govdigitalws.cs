@@ -104,6 +104,7 @@ namespace plugins {
                     NfseServiceImplPctuService ws = new NfseServiceImplPctuService();
                     ws.Url = url;
                     ServicePointManager.Expect100Continue = false;
+                    ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -258,6 +259,7 @@ namespace plugins {
                 NfseServiceImplPctuService ws = new NfseServiceImplPctuService();
                 ws.Url = url;
                 ServicePointManager.Expect100Continue = false;
+                ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -444,6 +446,7 @@ namespace plugins {
             NfseServiceImplPctuService ws = new NfseServiceImplPctuService();
             ws.Url = url;
             ServicePointManager.Expect100Continue = false;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -465,9 +468,9 @@ namespace plugins {
             xlCompNfse = null;
             String mensagemRetorno = "";
             try {
-                retDoc.LoadXml(retWS);
                 retWS = retWS.Replace("ns2:", "");
                 retWS = retWS.Replace("ns3:", "");
+                retDoc.LoadXml(retWS);
 
                 xlProtocolo = retDoc.GetElementsByTagName("Protocolo");
                 xlNumeroLote = retDoc.GetElementsByTagName("NumeroLote");
@@ -802,6 +805,7 @@ namespace plugins {
             NfseServiceImplPctuService ws = new NfseServiceImplPctuService();
             ws.Url = url;
             ServicePointManager.Expect100Continue = false;
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -1287,7 +1291,7 @@ namespace plugins {
 
             String gsNumeroNotaCancelar = "";
 
-            String[] lines = System.IO.File.ReadAllLines(@"C:\inetpub\Services\IntegradorNFSe\bin\lotes\" + cnpj + "." + numRps + "." + seRps);
+            String[] lines = System.IO.File.ReadAllLines("lotes\\" + cnpj + "." + numRps + "." + seRps);
 
             for (int i = 0; i < lines.Length; i++) {
                 if (i == 5) {
