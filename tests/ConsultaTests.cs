@@ -49,8 +49,9 @@ namespace tests {
             Assert.Contains(nfse, ConsultaNfseRps("1"));
 
             Envia("substituir-rps2.xml");
-            Assert.Contains("<Numero>2</Numero>", ConsultaNfseRps("2"));
-            Assert.Contains("<NfseSubstituida>1</NfseSubstituida>", ConsultaNfseRps("2"));
+            string substituta = ConsultaNfseRps("2");
+            Assert.Contains("<Numero>2</Numero>", substituta);
+            Assert.Contains("<NfseSubstituida>1</NfseSubstituida>", substituta);
         }
 
         [Fact]

@@ -37,10 +37,11 @@ namespace nfsecomum {
                 XmlElement alvo = tagFilha == null ? elemento : elemento[tagFilha];
                 if (alvo == null) continue;
 
-                AssinaturaElemento assinatura = new AssinaturaElemento(doc, alvo, alvo.GetAttribute(atributoId));
+                string id = alvo.GetAttribute(atributoId);
+                AssinaturaElemento assinatura = new AssinaturaElemento(doc, alvo, id);
                 assinatura.SigningKey = certificado.PrivateKey;
                 assinatura.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
-                Reference referencia = new Reference("#" + alvo.GetAttribute(atributoId));
+                Reference referencia = new Reference("#" + id);
                 referencia.DigestMethod = SignedXml.XmlDsigSHA1Url;
                 referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 referencia.AddTransform(new XmlDsigC14NTransform());

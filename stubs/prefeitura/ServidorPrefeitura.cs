@@ -131,9 +131,10 @@ namespace prefeitura {
             int numero;
             ultimaNfse.TryGetValue(cnpj, out numero);
             ultimaNfse[cnpj] = ++numero;
-            rpsEmitidos.Add(ChaveRps(inf));
+            string rps = ChaveRps(inf);
+            rpsEmitidos.Add(rps);
 
-            byte[] hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(cnpj + "." + numero + "." + ChaveRps(inf)));
+            byte[] hash = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(cnpj + "." + numero + "." + rps));
             Nfse nfse = new Nfse();
             nfse.InfNfse = E("InfNfse", E("Numero", numero) + E("CodigoVerificacao", BitConverter.ToString(hash, 0, 4).Replace("-", "")) +
                              E("DataEmissao", Agora()) + E("DeclaracaoPrestacaoServico", Copia(inf)));
