@@ -89,9 +89,9 @@ namespace plugins {
                     XmlDocument doc1 = new XmlDocument();
                     doc1.LoadXml(xml);
                     if (certificado != null) {
-                        AssinadorXml.AssinaXML(certificado, "SubstituicaoNfse", "Id", null, ref doc1);
                         AssinadorXml.AssinaXML(certificado, "InfPedidoCancelamento", "Id", null, ref doc1);
                         AssinadorXml.AssinaXML(certificado, "InfDeclaracaoPrestacaoServico", "Id", null, ref doc1);
+                        AssinadorXml.AssinaXML(certificado, "SubstituicaoNfse", "Id", null, ref doc1);
                     }
                     xml = doc1.OuterXml;
                     Log.WriteLine("ENVIO assinado\r\n" + xml);
@@ -927,6 +927,8 @@ namespace plugins {
             for (int i = 0; i < orig.LoteRps.QuantidadeRps; i++) {
                 d.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = BuscaNfCancelar(orig.LoteRps.CpfCnpj.Item, orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Numero,
                                                                                                                                                                                 orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido.Serie);
+                if (!Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(orig.LoteRps.CpfCnpj.Item))
+                    d.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = (Int64.Parse(d.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero) + giFormatacaoNumero).ToString();
 
                 //ID PARA O RPS QUE ESTA SUBSTITUINDO
                 nfsetipos.tcInfRps InfRps = orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;

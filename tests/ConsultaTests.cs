@@ -62,16 +62,19 @@ namespace tests {
         }
 
         [Fact]
-        public void FormatacaoNumeroSomadaAoRpsTiradaDaNfseEDevolvidaNoCancelamento() {
-            Configurador("<FormatacaoNumero>1000</FormatacaoNumero>");
+        public void FormatacaoNumeroSomadaAoRpsTiradaDaNfseEDevolvidaNaSubstituicaoENoCancelamento() {
+            Configurador("<FormatacaoNumero>1000</FormatacaoNumero><opsubstituirnf>sim</opsubstituirnf>");
             Assert.Contains("<NumeroLote>-999</NumeroLote>", Envia("enviar-rps1.xml"));
             Assert.Contains("<ns2:IdentificacaoRps><ns2:Numero>1001</ns2:Numero>", Guardado(CNPJ + ".1.A"));
-            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>-999</Numero>", Cancela("-999"));
+            string substituicao = Envia("substituir-rps2.xml");
+            Assert.Contains("<NumeroLote>-998</NumeroLote>", substituicao);
+            Assert.Contains("<Protocolo>2.A</Protocolo>", substituicao);
+            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>-998</Numero>", Cancela("-998"));
 
             Configurador("<FormatacaoNumero>1000</FormatacaoNumero><NumeroNotaPrefeitura>sim</NumeroNotaPrefeitura>");
-            Assert.Contains("<NumeroLote>2</NumeroLote>", Envia("enviarsincrono-rps3.xml"));
+            Assert.Contains("<NumeroLote>3</NumeroLote>", Envia("enviarsincrono-rps3.xml"));
             Assert.Contains("<ns2:IdentificacaoRps><ns2:Numero>1003</ns2:Numero>", Guardado(CNPJ + ".3.A"));
-            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>2</Numero>", Cancela("2"));
+            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>3</Numero>", Cancela("3"));
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -65,7 +66,9 @@ namespace prefeitura {
                 dados.LoadXml(pedido.GetElementsByTagName("nfseDadosMsg", "*")[0].InnerText);
 
                 string saida;
-                if (operacao == "RecepcionarLoteRpsSincrono") saida = Recepciona(dados);
+                if (!AssinaturasValidas(dados)) saida = Erro(operacao == "RecepcionarLoteRpsSincrono" ? "EnviarLoteRpsSincronoResposta" : operacao + "Resposta",
+                                                             "E1", "Assinatura digital inválida.", "Assine o XML com o certificado e não o altere depois.");
+                else if (operacao == "RecepcionarLoteRpsSincrono") saida = Recepciona(dados);
                 else if (operacao == "SubstituirNfse") saida = Substitui(dados);
                 else if (operacao == "CancelarNfse") saida = Cancela(dados);
                 else throw new InvalidOperationException("Operação desconhecida: " + operacao);
@@ -82,6 +85,31 @@ namespace prefeitura {
             contexto.Response.ContentLength64 = bytes.Length;
             contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
             contexto.Response.Close();
+        }
+
+        // Cada Signature confere com a chave do seu KeyInfo e com o elemento ao lado dela que tem o Id referido.
+        private static bool AssinaturasValidas(XmlDocument dados) {
+            foreach (XmlElement elemento in dados.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)) {
+                Assinatura assinatura = new Assinatura(elemento);
+                if (!assinatura.CheckSignature()) return false;
+            }
+            return true;
+        }
+
+        private class Assinatura : SignedXml {
+            private readonly XmlElement elemento;
+
+            public Assinatura(XmlElement elemento) : base(elemento.OwnerDocument) {
+                this.elemento = elemento;
+                LoadXml(elemento);
+            }
+
+            public override XmlElement GetIdElement(XmlDocument doc, string id) {
+                foreach (XmlNode irmao in elemento.ParentNode.ChildNodes) {
+                    if (irmao is XmlElement && ((XmlElement)irmao).GetAttribute("Id") == id) return (XmlElement)irmao;
+                }
+                return null;
+            }
         }
 
         private string Recepciona(XmlDocument dados) {
