@@ -236,6 +236,9 @@ namespace plugins {
                 }
                 else {
                     Log.WriteLine("OPERAÇÃO DE SUBSTITUIÇÃO COM PARAMETRO NO CONFIGURADOR INVÁLIDO. CASO USE A OPERAÇÃO, COLOCAR VALOR: sim ");
+                    resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
+                               "<ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Operação de substituição com parâmetro opsubstituirnf inválido no Configurador</Mensagem>" +
+                               "<Correcao>Caso use a operação, colocar valor: sim</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
             }
             else {
@@ -541,7 +544,7 @@ namespace plugins {
                 else {
                     XmlNodeList lxMensagemRetorno;
                     lxMensagemRetorno = retDoc.GetElementsByTagName("MensagemRetorno", "*");
-                    Log.WriteLine("Lista erros : " + lxMensagemRetorno.Count + "|" + lxMensagemRetorno[0].InnerText);
+                    Log.WriteLine("Lista erros : " + lxMensagemRetorno.Count + "|" + (lxMensagemRetorno.Count > 0 ? lxMensagemRetorno[0].InnerText : ""));
                     if (lxMensagemRetorno != null && lxMensagemRetorno.Count > 0) {
                         for (int im = 0; im < lxMensagemRetorno.Count; im++) {
                             XmlNode xn1 = lxMensagemRetorno[im];
@@ -570,7 +573,8 @@ namespace plugins {
                                "<ListaMensagemRetorno>" + mensagemRetorno + "</ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
             }
-            catch {
+            catch (Exception exc) {
+                Log.WriteLine("ERRO: " + exc.ToString());
                 resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                            "<ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo><Mensagem>Erro de execção na respota do envio do lote</Mensagem>" +
                            "<Correcao>Verificar o log para identificação do retorno da prefeitura</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
@@ -606,6 +610,8 @@ namespace plugins {
             if (!gsNfseSubstituida.StartsWith("<")) {
                 stg_NfseSubstituida = "<NfseSubstituida>" + gsNfseSubstituida + "</NfseSubstituida>";
             }
+            else
+                gsXmlPrefeitura = gsNfseSubstituida + Environment.NewLine + gsXmlPrefeitura;
             arquivo.Close();
 
             resposta = "<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
@@ -670,6 +676,8 @@ namespace plugins {
             if (!gsNfseSubstituida.StartsWith("<")) {
                 stg_NfseSubstituida = "<NfseSubstituida>" + gsNfseSubstituida + "</NfseSubstituida>";
             }
+            else
+                gsXmlPrefeitura = gsNfseSubstituida + Environment.NewLine + gsXmlPrefeitura;
             arquivo.Close();
 
 
@@ -737,6 +745,8 @@ namespace plugins {
             if (!gsNfseSubstituida.StartsWith("<")) {
                 stg_NfseSubstituida = "<NfseSubstituida>" + gsNfseSubstituida + "</NfseSubstituida>";
             }
+            else
+                gsXmlPrefeitura = gsNfseSubstituida + Environment.NewLine + gsXmlPrefeitura;
             arquivo.Close();
 
             resposta = "<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +

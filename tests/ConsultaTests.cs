@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -37,16 +38,23 @@ namespace tests {
             return "<Numero>1</Numero><CodigoVerificacao>" + codigo + "</CodigoVerificacao>";
         }
 
+        // O XML da prefeitura que a consulta da NFS-e 1 arquivou em xmlprefeitura\ (a resposta do envio, inteira).
+        private static string XmlArquivadoDaNfse1() {
+            return File.ReadAllText(Path.Combine("xmlprefeitura", CNPJ + ".1.consulta.xml"));
+        }
+
         [Fact]
         public void ConsultaLotePeloProtocolo() {
             string nfse = NfseDoRps1();
             Assert.Contains(nfse, ConsultaLote("1"));
+            Assert.StartsWith("<ns2:EnviarLoteRpsSincronoResposta", XmlArquivadoDaNfse1());
         }
 
         [Fact]
         public void ConsultaNfsePeloRpsMostraASubstituida() {
             string nfse = NfseDoRps1();
             Assert.Contains(nfse, ConsultaNfseRps("1"));
+            Assert.StartsWith("<ns2:EnviarLoteRpsSincronoResposta", XmlArquivadoDaNfse1());
 
             Envia("substituir-rps2.xml");
             string substituta = ConsultaNfseRps("2");
@@ -58,6 +66,7 @@ namespace tests {
         public void ConsultaNfsePeloNumeroComOuSemOAno() {
             string nfse = NfseDoRps1();
             Assert.Contains(nfse, ConsultaNfse("1"));
+            Assert.StartsWith("<ns2:EnviarLoteRpsSincronoResposta", XmlArquivadoDaNfse1());
             Assert.Contains(nfse, ConsultaNfse("202600000000001"));
         }
 

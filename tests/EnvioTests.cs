@@ -34,6 +34,9 @@ namespace tests {
         [Fact]
         public void SubstituiNfseCancelandoAAnteriorNaPrefeitura() {
             Envia("enviar-rps1.xml");
+            Configurador("<opsubstituirnf>nao</opsubstituirnf>");
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E98</Codigo>", Envia("substituir-rps2.xml"));
+            Configurador("<opsubstituirnf>sim</opsubstituirnf>");
             string resposta = Envia("substituir-rps2.xml");
 
             Assert.Contains("<NumeroLote>2</NumeroLote>", resposta);
