@@ -106,7 +106,6 @@ namespace plugins {
                     ServicePointManager.Expect100Continue = false;
                     ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     if (url.StartsWith("https")) {
                         ws.ClientCertificates.Add(certificado);
@@ -263,7 +262,6 @@ namespace plugins {
                 ws.Url = url;
                 ServicePointManager.Expect100Continue = false;
                 ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
 
@@ -426,7 +424,6 @@ namespace plugins {
             stream.Read(bty, 0, (int)stream.Length);
             String xml = System.Text.Encoding.UTF8.GetString(bty).Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
 
-            xml = xml.Replace("EnviarLoteRpsEnvio", "EnviarLoteRpsSincronoEnvio");
             Log.WriteLine("ENVIO convertido\r\n" + xml);
 
             XmlDocument doc = new XmlDocument();
@@ -450,7 +447,6 @@ namespace plugins {
             ws.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
 
@@ -816,7 +812,6 @@ namespace plugins {
             ws.Url = url;
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             if (url.StartsWith("https")) {
