@@ -581,7 +581,7 @@ namespace plugins {
 
         public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
 
-            Log.WriteLine("plugin_govdigitalws BeltaroConsultarLoteRps v12 15/06/2023");
+            Log.WriteLine("plugin_govdigitalws BeltaroConsultarLoteRps " + VERSAO);
 
             String sNomeCompletoArquivo = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarLoteRpsEnvio.Protocolo;
             StreamReader arquivo = new StreamReader("lotes\\" + sNomeCompletoArquivo);
@@ -646,7 +646,7 @@ namespace plugins {
 
         public void BeltaroConsultarNfseRps(nfsetipos.BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
 
-            Log.WriteLine("plugin_govdigitalws BeltaroConsultarNfseRps v12 15/06/2023");
+            Log.WriteLine("plugin_govdigitalws BeltaroConsultarNfseRps " + VERSAO);
             String sNomeCompletoArquivo = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." +
                                              envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." +
                                              envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
@@ -714,7 +714,7 @@ namespace plugins {
 
         public void BeltaroConsultarNfse(nfsetipos.BeltaroConsultarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta) {
 
-            Log.WriteLine("plugin_govdigitalws BeltaroConsultarNfse v12 15/06/2023");
+            Log.WriteLine("plugin_govdigitalws BeltaroConsultarNfse " + VERSAO);
 
             String giNumeroNota = envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial.Trim().Length > 11 ?
                                      envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial.Substring(4) : envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial;
