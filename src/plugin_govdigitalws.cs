@@ -116,27 +116,20 @@ namespace plugins {
                     gsXmlPrefeitura = retWS;
 
                     XmlDocument retDoc = new XmlDocument();
-                    XmlNodeList xlNumeroLote, xlData, xlCompNfse;
-                    xlNumeroLote = null;
-                    xlData = null;
-                    xlCompNfse = null;
+                    XmlNodeList xlCompNfse;
 
                     String mensagemRetorno = "";
                     try {
                         retWS = retWS.Replace("ns2:", "");
                         retDoc.LoadXml(retWS);
-                        xlNumeroLote = retDoc.GetElementsByTagName("NumeroLote");
-                        xlData = retDoc.GetElementsByTagName("DataRecebimento");
                         xlCompNfse = retDoc.GetElementsByTagName("CompNfse");
                         if (xlCompNfse != null) {
                             if (xlCompNfse.Count > 0) {
                                 Log.WriteLine("Nota efetivada");
 
-                                XmlNodeList xlNumeroNfse, xlCodigoVerificacao, xlInfNNfse, xlDataEmissao;
+                                XmlNodeList xlCodigoVerificacao, xlInfNNfse;
                                 xlCodigoVerificacao = retDoc.GetElementsByTagName("CodigoVerificacao", "*");
-                                xlNumeroNfse = retDoc.GetElementsByTagName("Numero", "*");
                                 xlInfNNfse = retDoc.GetElementsByTagName("InfNfse", "*");
-                                xlDataEmissao = retDoc.GetElementsByTagName("DataEmissao", "*");
 
                                 if (!Directory.Exists("lotes")) Directory.CreateDirectory("lotes");
 
@@ -275,11 +268,7 @@ namespace plugins {
                 gsXmlPrefeitura = retWS;
 
                 XmlDocument retDoc = new XmlDocument();
-                XmlNodeList xlNumeroLote, xlData, xlProtocolo, xlCompNfse;
-                xlNumeroLote = null;
-                xlData = null;
-                xlProtocolo = null;
-                xlCompNfse = null;
+                XmlNodeList xlProtocolo, xlCompNfse;
 
                 String mensagemRetorno = "";
                 try {
@@ -287,8 +276,6 @@ namespace plugins {
                     retWS = retWS.Replace("ns3:", "");
                     retDoc.LoadXml(retWS);
                     xlProtocolo = retDoc.GetElementsByTagName("Protocolo");
-                    xlNumeroLote = retDoc.GetElementsByTagName("NumeroLote");
-                    xlData = retDoc.GetElementsByTagName("DataRecebimento");
                     xlCompNfse = retDoc.GetElementsByTagName("CompNfse");
 
                     if (xlCompNfse != null && xlCompNfse.Count > 0) {
@@ -460,11 +447,7 @@ namespace plugins {
             gsXmlPrefeitura = retWS;
 
             XmlDocument retDoc = new XmlDocument();
-            XmlNodeList xlNumeroLote, xlData, xlProtocolo, xlCompNfse;
-            xlNumeroLote = null;
-            xlData = null;
-            xlProtocolo = null;
-            xlCompNfse = null;
+            XmlNodeList xlProtocolo, xlCompNfse;
             String mensagemRetorno = "";
             try {
                 retWS = retWS.Replace("ns2:", "");
@@ -472,8 +455,6 @@ namespace plugins {
                 retDoc.LoadXml(retWS);
 
                 xlProtocolo = retDoc.GetElementsByTagName("Protocolo");
-                xlNumeroLote = retDoc.GetElementsByTagName("NumeroLote");
-                xlData = retDoc.GetElementsByTagName("DataRecebimento");
                 xlCompNfse = retDoc.GetElementsByTagName("CompNfse");
 
                 if (xlCompNfse != null && xlCompNfse.Count > 0) {
