@@ -73,10 +73,10 @@ namespace plugins {
             if (!opsubstituirnf.Equals("") && xml.Contains("RpsSubstituido")) {
                 if (opsubstituirnf.Equals("sim")) {
                     Log.WriteLine("OPERAÇÃO SubstituirNfseEnvio!");
-                    SubstituirNfseEnvio subStituicao = ConverteSubstituirNfse(envio.EnviarLoteRpsEnvio);
+                    SubstituirNfseEnvio substituicao = ConverteSubstituirNfse(envio.EnviarLoteRpsEnvio);
                     Stream stream1 = new MemoryStream(512000);
                     XmlSerializer ser1 = new XmlSerializer(typeof(SubstituirNfseEnvio));
-                    ser1.Serialize(stream1, subStituicao);
+                    ser1.Serialize(stream1, substituicao);
                     stream1.Seek(0, SeekOrigin.Begin);
                     byte[] bty1 = new byte[stream1.Length];
                     stream1.Read(bty1, 0, (int)stream1.Length);
@@ -127,16 +127,16 @@ namespace plugins {
                             if (xlCompNfse.Count > 0) {
                                 Log.WriteLine("Nota efetivada");
 
-                                XmlNodeList xlCodigoVerificacao, xlInfNNfse;
+                                XmlNodeList xlCodigoVerificacao, xlInfNfse;
                                 xlCodigoVerificacao = retDoc.GetElementsByTagName("CodigoVerificacao", "*");
-                                xlInfNNfse = retDoc.GetElementsByTagName("InfNfse", "*");
+                                xlInfNfse = retDoc.GetElementsByTagName("InfNfse", "*");
 
                                 if (!Directory.Exists("lotes")) Directory.CreateDirectory("lotes");
 
                                 if (Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item))
-                                    giNumeroNfse = Int64.Parse(xlInfNNfse[1].FirstChild.InnerText);
+                                    giNumeroNfse = Int64.Parse(xlInfNfse[1].FirstChild.InnerText);
                                 else
-                                    giNumeroNfse = Int64.Parse(xlInfNNfse[1].FirstChild.InnerText) - giFormatacaoNumero;
+                                    giNumeroNfse = Int64.Parse(xlInfNfse[1].FirstChild.InnerText) - giFormatacaoNumero;
 
                                 DateTime nowDate = DateTime.Now;
 
@@ -154,7 +154,7 @@ namespace plugins {
                                 arquivo.WriteLine(nowDate.ToString("yyyy-MM-ddTHH:mm:ss"));
                                 arquivo.WriteLine(giNumeroNfse);
                                 arquivo.WriteLine(xlCodigoVerificacao[1].InnerText);
-                                arquivo.WriteLine(xlInfNNfse[0].FirstChild.InnerText);
+                                arquivo.WriteLine(xlInfNfse[0].FirstChild.InnerText);
                                 arquivo.WriteLine(gsXmlPrefeitura);
                                 arquivo.Close();
 
@@ -169,7 +169,7 @@ namespace plugins {
                                 arquivo.WriteLine(nowDate.ToString("yyyy-MM-ddTHH:mm:ss"));
                                 arquivo.WriteLine(giNumeroNfse);
                                 arquivo.WriteLine(xlCodigoVerificacao[1].InnerText);
-                                arquivo.WriteLine(xlInfNNfse[0].FirstChild.InnerText);
+                                arquivo.WriteLine(xlInfNfse[0].FirstChild.InnerText);
                                 arquivo.WriteLine(gsXmlPrefeitura);
                                 arquivo.Close();
 
@@ -812,7 +812,7 @@ namespace plugins {
             XmlNodeList xl;
             xl = retDoc.GetElementsByTagName("MensagemRetorno");
             if (xl != null && xl.Count > 0) {
-                String erros = retornaMesagemRetorno(retWS);
+                String erros = retornaMensagemRetorno(retWS);
                 resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +
                     "<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
                     "<ListaMensagemRetorno>" +
@@ -996,7 +996,7 @@ namespace plugins {
                             d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
                             if (InfServico.Tomador.IdentificacaoTomador.CpfCnpj != null) {
                                 d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                                d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (InfServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == global::nfsetipos.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
+                                d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (InfServico.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
                                 d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item = InfServico.Tomador.IdentificacaoTomador.CpfCnpj.Item;
                             }
                             d.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.InscricaoMunicipal = InfServico.Tomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -1161,7 +1161,7 @@ namespace plugins {
                             tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
                             if (tomadorOrigem.IdentificacaoTomador.CpfCnpj != null) {
                                 tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-                                tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (tomadorOrigem.IdentificacaoTomador.CpfCnpj.ItemElementName == global::nfsetipos.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
+                                tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (tomadorOrigem.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj) ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
                                 tomador.IdentificacaoTomador.CpfCnpj.Item = tomadorOrigem.IdentificacaoTomador.CpfCnpj.Item;
                             }
                             tomador.IdentificacaoTomador.InscricaoMunicipal = tomadorOrigem.IdentificacaoTomador.InscricaoMunicipal;
@@ -1216,7 +1216,7 @@ namespace plugins {
         }
         #endregion
 
-        private String retornaMesagemRetorno(String resp) {
+        private String retornaMensagemRetorno(String resp) {
             String listaMensagens = "";
             XmlDocument retDoc = new XmlDocument();
             retDoc.LoadXml(resp);
